@@ -72,6 +72,7 @@ namespace SQLConnect_SSO
                 var environment = await CoreWebView2Environment.CreateAsync(null, userdatafolder, options);
 
                 await webView.EnsureCoreWebView2Async(environment);
+                webView.CoreWebView2.NavigationStarting += EnsureHttps;
                 webView.NavigationStarting += WebView_NavigationStarting;
                 webView.NavigationCompleted += WebView_NavigationCompleted;
                 webView.CoreWebView2InitializationCompleted += WebView_CoreWebView2InitializationCompletedAsync;
