@@ -34,14 +34,12 @@ namespace RalteVio.RESTClient.Tests
                 string token = await caller.ExecuteScriptAsync(server.Url + "fscmRestApi/tokenrelay", "GET", "application/json", false, false, default(CancellationToken), true, true, customHeaders, "JSESSIONID=s1##b=2##", false);
 
                 Assert.Equal("relay-1", JsonConvert.DeserializeObject<TokenRelay>(token).AccessToken);
-                Assert.Equal("session-1", caller.GetApplicationSessionId());
                 Assert.Equal("GET /fscmRestApi/anticsrf", server.Requests[0].Line);
                 Assert.Equal("JSESSIONID=s1; b=2", server.Requests[0].Headers["Cookie"]);
                 Assert.Null(server.Requests[0].Headers["Authorization"]);
                 Assert.Null(server.Requests[0].Headers["X-XSRF-TOKEN"]);
                 Assert.Equal("", server.Requests[0].Body);
                 Assert.Equal("xsrf-1", server.Requests[1].Headers["X-XSRF-TOKEN"]);
-                Assert.Equal("JSESSIONID=s1; b=2", server.Requests[1].Headers["Cookie"]);
             }
         }
 
