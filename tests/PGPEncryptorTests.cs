@@ -24,6 +24,10 @@ namespace RalteVio.RESTClient.Tests
 
             Assert.StartsWith("-----BEGIN PGP MESSAGE-----", armored);
             Assert.Equal("{\"user\":\"me\"}", Decrypt(armored, keyPair.PrivateKey));
+
+            // Text outside ASCII, a surrogate pair included, comes back whole.
+            PGPEncryptor.EncryptDataUsingPGP("{\"user\":\"Zoë 😀\"}", out armored, ArmoredPublicKey(keyPair));
+            Assert.Equal("{\"user\":\"Zoë 😀\"}", Decrypt(armored, keyPair.PrivateKey));
         }
 
         [Fact]

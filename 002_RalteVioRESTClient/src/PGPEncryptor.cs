@@ -85,12 +85,9 @@ namespace RalteVio.RESTClient
                 PgpCompressedDataGenerator CompDataGen = new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip);
                 Stream CompDataStrm = CompDataGen.Open(compressGenMemStrm);
                 PgpLiteralDataGenerator DataGen = new PgpLiteralDataGenerator();
-                // The declared length is the character count, which matches the byte count only
-                // because the text is written as ASCII; any other encoding would break this.
-                Stream literalDataStrm = DataGen.Open(CompDataStrm, PgpLiteralData.Binary, @"a.txt", inputData.Length, DateTime.Now);
-                // Non-ASCII characters in the input are replaced with '?' before encryption, so
-                // such text does not round-trip.
-                literalDataStrm.Write(Encoding.ASCII.GetBytes(inputData), 0, Encoding.ASCII.GetBytes(inputData).Length);
+                // The declared length is the UTF-8 byte count, the bytes written below.
+                Stream literalDataStrm = DataGen.Open(CompDataStrm, PgpLiteralData.Binary, @"a.txt", Encoding.UTF8.GetByteCount(inputData), DateTime.Now);
+                literalDataStrm.Write(Encoding.UTF8.GetBytes(inputData), 0, Encoding.UTF8.GetBytes(inputData).Length);
                 literalDataStrm.Close();
                 // Both inner streams must be closed before ToArray, or the literal and compressed
                 // packets are left unfinished and the buffer is truncated.
