@@ -253,7 +253,7 @@ namespace RalteVio.RESTClient
             }
 
             HashAlgorithm sha = new SHA256CryptoServiceProvider();
-            byte[] temp = sha.ComputeHash(Encoding.Default.GetBytes(Key));
+            byte[] temp = sha.ComputeHash(Encoding.UTF8.GetBytes(Key));
 
             for (int i = 0; i < temp.Length; i++)
             {
