@@ -32,10 +32,9 @@ namespace SQLConnect_SSO
                 win.url = url;
                 win.ShowDialog();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
-               
+                MessageBox.Show(ex.Message);
             }
         }
     }

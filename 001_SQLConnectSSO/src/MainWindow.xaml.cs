@@ -77,8 +77,9 @@ namespace SQLConnect_SSO
                 webView.NavigationCompleted += WebView_NavigationCompleted;
                 webView.CoreWebView2InitializationCompleted += WebView_CoreWebView2InitializationCompletedAsync;
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
 
         }
