@@ -17,13 +17,12 @@ namespace SQLConnect_SSO
 
             try
             {
-                string[] eles = e.Args;
-                if (eles != null && eles.Count() > 0)
+                string[] args = e.Args;
+                if (args != null && args.Count() > 0)
                 {
                     // Only the text before the first "#@#" in the first argument is used as the
                     // login URL; an empty first argument gives an empty URL.
-                    List<string> urlList = eles[0].ToString().Split(new string[] { "#@#" }, StringSplitOptions.None).ToList();
-                    url = urlList[0];
+                    url = args[0].Split(new string[] { "#@#" }, StringSplitOptions.None)[0];
 
                 }
                 // ShowDialog blocks until the window closes, so startup ends only after the token

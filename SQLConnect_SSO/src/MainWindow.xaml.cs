@@ -41,7 +41,7 @@ namespace SQLConnect_SSO
         {
             try
             {
-                webView.Source = new Uri(@url);
+                webView.Source = new Uri(url);
 
             }
             catch (Exception ex)
@@ -91,7 +91,7 @@ namespace SQLConnect_SSO
             
             // Only navigations to exactly the start URL are counted; the second one moves the
             // window far off screen so the rest of the exchange runs unseen.
-            if (url.ToString() == e.Uri.ToString())
+            if (url == e.Uri)
             {
                 SSO_Urls.Add(e.Uri);
                 if (SSO_Urls.Count == 2) { this.Left = -16384; }
@@ -127,7 +127,6 @@ namespace SQLConnect_SSO
                         }
 
                     }
-                    string cookiesJson = JsonConvert.SerializeObject(webView2Cookies);
                     AllCookies = stringBuilderCookies.ToString();
 
                     // Cookies are passed on joined by "##" instead of ";", e.g. "a=1;b=2;" becomes
@@ -140,7 +139,7 @@ namespace SQLConnect_SSO
 
                         // The token is written as raw ASCII bytes with no trailing newline;
                         // characters outside ASCII become '?'.
-                        Console.OpenStandardOutput().Write(Encoding.ASCII.GetBytes(tokenRelayJSON.ToString()), 0, Encoding.ASCII.GetBytes(tokenRelayJSON.ToString()).Length);
+                        Console.OpenStandardOutput().Write(Encoding.ASCII.GetBytes(tokenRelayJSON), 0, Encoding.ASCII.GetBytes(tokenRelayJSON).Length);
                 }
             }
             catch (Exception ex)
@@ -168,8 +167,7 @@ namespace SQLConnect_SSO
                     // Cookies are cleared before the first navigation so only cookies from this
                     // sign-on are collected.
                     webView.CoreWebView2.CookieManager.DeleteAllCookies();
-                    string URl = url;
-                    webView.CoreWebView2.Navigate(URl);
+                    webView.CoreWebView2.Navigate(url);
                 }
                 catch (Exception exp)
                 {
@@ -186,8 +184,7 @@ namespace SQLConnect_SSO
             try
             {
                 StringBuilder strDistinctCookies = new StringBuilder();
-                List<string> lstStrCookies = new List<string>();
-                lstStrCookies = Convert.ToString(strAllCookies).Trim('"').Split(new string[] { ";" }, StringSplitOptions.None).ToList();
+                List<string> lstStrCookies = Convert.ToString(strAllCookies).Trim('"').Split(new string[] { ";" }, StringSplitOptions.None).ToList();
                 lstStrCookies = lstStrCookies.Select(s => s.Trim()).ToList();
 
                 List<string> result = new List<string>();
@@ -196,9 +193,9 @@ namespace SQLConnect_SSO
                 // "a=1;a=2" keeps "a=2"; empty entries and names with whitespace are dropped.
                 for (int i = lstStrCookies.Count - 1; i >= 0; i--)
                 {
-                    if (lstStrCookies[i] != "" && !lstStrCookies[i].Split('=')[0].ToString().Any(char.IsWhiteSpace))
+                    if (lstStrCookies[i] != "" && !lstStrCookies[i].Split('=')[0].Any(char.IsWhiteSpace))
                     {
-                        List<string> temp = result.Where(x => x.Split('=')[0].ToString() == lstStrCookies[i].Split('=')[0].ToString()).ToList();
+                        List<string> temp = result.Where(x => x.Split('=')[0] == lstStrCookies[i].Split('=')[0]).ToList();
                         if (temp.Count == 0)
                             result.Add(lstStrCookies[i]);
                     }
@@ -230,32 +227,30 @@ namespace SQLConnect_SSO
         }
         private async Task<TokenRelay> GetXSRFToken(string url)
         {
-            NameValueCollection customHeaders = new NameValueCollection();
-            
-            Task<TokenRelay> t2=null;
+            Task<TokenRelay> tokenRelayTask = null;
             try
             {
-                Task<string> t = GetCSRFToken(url);
+                Task<string> csrfTokenTask = GetCSRFToken(url);
 
                 // WhenAny over a single task simply waits for it; awaiting the result then
                 // rethrows any failure.
-                Task previous = await Task.WhenAny(t);
-                await previous;
+                Task completedCSRFTask = await Task.WhenAny(csrfTokenTask);
+                await completedCSRFTask;
 
                 // The access token is requested only after the anti-forgery token has been
                 // fetched, since that request sends it as a header.
-                if (previous == t || t.Status == TaskStatus.RanToCompletion)
+                if (completedCSRFTask == csrfTokenTask || csrfTokenTask.Status == TaskStatus.RanToCompletion)
                 {
                     try
                     {
-                        CSRFToken = t.Result;
-                        t2 =  GetTokenRelay(url, CSRFToken, AllCookies);
-                        Task<TokenRelay> previous1 = await Task.WhenAny(t2);
-                        await previous1;
+                        CSRFToken = csrfTokenTask.Result;
+                        tokenRelayTask = GetTokenRelay(url, CSRFToken, AllCookies);
+                        Task<TokenRelay> completedRelayTask = await Task.WhenAny(tokenRelayTask);
+                        await completedRelayTask;
 
-                        if (previous1 == t2 || t2.Status == TaskStatus.RanToCompletion)
+                        if (completedRelayTask == tokenRelayTask || tokenRelayTask.Status == TaskStatus.RanToCompletion)
                         {
-                            tokenRelay = t2.Result;
+                            tokenRelay = tokenRelayTask.Result;
                         }
                     }
                     catch
@@ -265,8 +260,8 @@ namespace SQLConnect_SSO
                
                 // Reading Result here rethrows a failed token request, so a null return means the
                 // anti-forgery step never succeeded.
-                if (t2 != null)
-                    return t2.Result;
+                if (tokenRelayTask != null)
+                    return tokenRelayTask.Result;
                 else
                     return null;
             }
@@ -280,8 +275,8 @@ namespace SQLConnect_SSO
         {
             try
             {
-                string[] url = cloudURL.Split(new string[] { ".COM", ".com" }, StringSplitOptions.None);
-                cloudURL = url[0] + ".com/fscmRestApi/anticsrf";
+                string[] urlParts = cloudURL.Split(new string[] { ".COM", ".com" }, StringSplitOptions.None);
+                cloudURL = urlParts[0] + ".com/fscmRestApi/anticsrf";
                 caller.Data = "";
 
                 string CSRFtoken = await caller.ExecuteScriptAsync(cloudURL, "GET", "application/json", false, false, default(CancellationToken), true, true, null, AllCookies, false);
@@ -296,12 +291,12 @@ namespace SQLConnect_SSO
             }
         }
 
-        public async Task<RalteVio.RESTClient.TokenRelay> GetTokenRelay(string cloudURL, string csrfToken, string relaycookies)
+        public async Task<TokenRelay> GetTokenRelay(string cloudURL, string csrfToken, string relaycookies)
         {
             try
             {
-                string[] url = cloudURL.Split(new string[] { ".COM", ".com" }, StringSplitOptions.None);
-                cloudURL = url[0] + ".com/fscmRestApi/tokenrelay";
+                string[] urlParts = cloudURL.Split(new string[] { ".COM", ".com" }, StringSplitOptions.None);
+                cloudURL = urlParts[0] + ".com/fscmRestApi/tokenrelay";
                 caller.Data = "";
 
                 NameValueCollection customHeaders = new NameValueCollection();
@@ -314,7 +309,7 @@ namespace SQLConnect_SSO
                 }
 
                 string token = await caller.ExecuteScriptAsync(cloudURL, "GET", "application/json", false, false, default(CancellationToken), true, true, customHeaders, AllCookies, false);
-                RalteVio.RESTClient.TokenRelay tokenRelay = JsonConvert.DeserializeObject<RalteVio.RESTClient.TokenRelay>(token);
+                TokenRelay tokenRelay = JsonConvert.DeserializeObject<TokenRelay>(token);
                 // The stored anti-forgery token on the caller is cleared on success and failure
                 // alike, so it never carries over to a later request.
                 caller.TokenRelayXSRFToken = "";
