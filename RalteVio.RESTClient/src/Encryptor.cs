@@ -89,7 +89,7 @@ namespace RalteVio.RESTClient
 
         public String Encrypt(String key, String plainText)
         {
-            String encrptString = "";
+            String encryptedString = "";
 
             if (m_EncryptionType == EncryptionMode.NormalEncryption)
             {
@@ -107,7 +107,7 @@ namespace RalteVio.RESTClient
                     sb.Append(plainBytes[i].ToString("X2"));
                 }
 
-                encrptString = sb.ToString();
+                encryptedString = sb.ToString();
             }
             else if (m_EncryptionType == EncryptionMode.TripleDESEncryption)
             {
@@ -125,12 +125,12 @@ namespace RalteVio.RESTClient
                 }
 
                 HashAlgorithm sha = SHA256.Create();
-                byte[] temp = sha.ComputeHash(Encoding.Default.GetBytes(key));
+                byte[] keyHash = sha.ComputeHash(Encoding.Default.GetBytes(key));
 
-                for (int i = 0; i < temp.Length; i++)
+                for (int i = 0; i < keyHash.Length; i++)
                 {
-                    ipad[i] = (byte)(ipad[i] ^ temp[i]);
-                    opad[i] = (byte)(opad[i] ^ temp[i]);
+                    ipad[i] = (byte)(ipad[i] ^ keyHash[i]);
+                    opad[i] = (byte)(opad[i] ^ keyHash[i]);
                 }
 
                 ipad = sha.ComputeHash(ipad);
@@ -168,12 +168,12 @@ namespace RalteVio.RESTClient
                             swEncrypt.Write(plainText);
                         }
 
-                        encrptString = Convert.ToBase64String(msEncrypt.ToArray());
+                        encryptedString = Convert.ToBase64String(msEncrypt.ToArray());
                     }
                 }
             }
 
-            return encrptString;
+            return encryptedString;
         }
 
         public static String TripleDESDecrypt(String key, String cipherText)
@@ -190,12 +190,12 @@ namespace RalteVio.RESTClient
             }
 
             HashAlgorithm sha = SHA256.Create();
-            byte[] temp = sha.ComputeHash(Encoding.Default.GetBytes(key));
+            byte[] keyHash = sha.ComputeHash(Encoding.Default.GetBytes(key));
 
-            for (int i = 0; i < temp.Length; i++)
+            for (int i = 0; i < keyHash.Length; i++)
             {
-                ipad[i] = (byte)(ipad[i] ^ temp[i]);
-                opad[i] = (byte)(opad[i] ^ temp[i]);
+                ipad[i] = (byte)(ipad[i] ^ keyHash[i]);
+                opad[i] = (byte)(opad[i] ^ keyHash[i]);
             }
 
             ipad = sha.ComputeHash(ipad);
@@ -253,12 +253,12 @@ namespace RalteVio.RESTClient
             }
 
             HashAlgorithm sha = new SHA256CryptoServiceProvider();
-            byte[] temp = sha.ComputeHash(Encoding.UTF8.GetBytes(Key));
+            byte[] keyHash = sha.ComputeHash(Encoding.UTF8.GetBytes(Key));
 
-            for (int i = 0; i < temp.Length; i++)
+            for (int i = 0; i < keyHash.Length; i++)
             {
-                ipad[i] = (byte)(ipad[i] ^ temp[i]);
-                opad[i] = (byte)(opad[i] ^ temp[i]);
+                ipad[i] = (byte)(ipad[i] ^ keyHash[i]);
+                opad[i] = (byte)(opad[i] ^ keyHash[i]);
             }
 
             ipad = sha.ComputeHash(ipad);
@@ -299,7 +299,7 @@ namespace RalteVio.RESTClient
 
         public static String TripleDESEncrypt_OAuth(String key, String plainText)
         {
-            String encrptString = "";
+            String encryptedString = "";
 
             plainText = ByteToHexString(StringToByte(plainText));
 
@@ -315,12 +315,12 @@ namespace RalteVio.RESTClient
             }
 
             HashAlgorithm sha = new SHA256CryptoServiceProvider();
-            byte[] temp = sha.ComputeHash(Encoding.UTF8.GetBytes(key));
+            byte[] keyHash = sha.ComputeHash(Encoding.UTF8.GetBytes(key));
 
-            for (int i = 0; i < temp.Length; i++)
+            for (int i = 0; i < keyHash.Length; i++)
             {
-                ipad[i] = (byte)(ipad[i] ^ temp[i]);
-                opad[i] = (byte)(opad[i] ^ temp[i]);
+                ipad[i] = (byte)(ipad[i] ^ keyHash[i]);
+                opad[i] = (byte)(opad[i] ^ keyHash[i]);
             }
 
             ipad = sha.ComputeHash(ipad);
@@ -354,11 +354,11 @@ namespace RalteVio.RESTClient
                         swEncrypt.Write(plainText);
                     }
 
-                    encrptString = Convert.ToBase64String(msEncrypt.ToArray());
+                    encryptedString = Convert.ToBase64String(msEncrypt.ToArray());
                 }
             }
 
-            return encrptString;
+            return encryptedString;
         }
     }
 }

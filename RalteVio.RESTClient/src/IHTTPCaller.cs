@@ -93,7 +93,7 @@ namespace RalteVio.RESTClient
         bool CertificateValidationCallBack(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslError);
 
         /// <summary>
-        /// Downloads a file via HTTP calll
+        /// Downloads a file via HTTP call
         /// </summary>
         /// <param name="source">source URL</param>
         /// <param name="destination">destination file path</param>
@@ -121,10 +121,10 @@ namespace RalteVio.RESTClient
         /// <param name="token">CancellationToken</param>
         /// <param name="isAbsolute">boolean</param>
         /// <param name="encryptData">Defaults to true</param>
-        /// /// <param name="headers">Defaults to null</param>
-        /// /// <param name="cookiestring">Defaults to empty</param>
+        /// <param name="headers">Defaults to null</param>
+        /// <param name="cookiestring">Defaults to empty</param>
         /// <returns>JSON result</returns>
-        System.Threading.Tasks.Task<string> ExecuteScriptAsync(string URL, string method, string contentType = "application/json", Boolean generateAccessToken = false, Boolean isDownloadToFile = false, CancellationToken token = default, bool isAbsolute = false, bool encryptData = true, NameValueCollection headers = null, string cookiestring = "", bool callSSoUnauthorized = false);
+        Task<string> ExecuteScriptAsync(string URL, string method, string contentType = "application/json", Boolean generateAccessToken = false, Boolean isDownloadToFile = false, CancellationToken token = default, bool isAbsolute = false, bool encryptData = true, NameValueCollection headers = null, string cookiestring = "", bool callSSoUnauthorized = false);
 
         /// <summary>
         /// SetAuthToken
@@ -184,7 +184,7 @@ namespace RalteVio.RESTClient
         Task<string> ExecuteXSRFRelayTokenScriptAsync(string URL, string method, string contentType = "application/json", bool generateAccessToken = false, bool isDownloadToFile = false, CancellationToken token = default);
 
         /// <summary>
-        /// Retruns AuthToken function.
+        /// Returns AuthToken function.
         /// </summary>
         /// <returns> The <see cref="string"/></returns>
         string GetAuthToken();

@@ -108,7 +108,6 @@ namespace RalteVio.RESTClient
                     // follow the complete encrypted packet.
                     OutStrm.Close();
                 }
-                outputData = "";
                 // Armored output is pure ASCII, so decoding it as ASCII loses nothing.
                 outputData = Encoding.ASCII.GetString(encMemStrm.ToArray());
             }
